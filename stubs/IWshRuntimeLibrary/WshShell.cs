@@ -41,7 +41,6 @@ namespace IWshRuntimeLibrary
         public WshShortcut(string fullName)
         {
             _fullName = fullName;
-            Arguments = "";
         }
 
         public string TargetPath { get; set; }

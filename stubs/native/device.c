@@ -1,8 +1,8 @@
 /* Stand-in for the printer's device library (UIData's InformationFile8 and 9), which exports
    DriverRemove(device ID). The stand-in machine's devices are the lines of the file
    %SYSTEMROOT%/Devices, one device ID a line; DriverRemove removes that device's line. It
-   returns TRUE when the device is gone afterwards, FALSE when the record cannot be read or
-   written. */
+   returns TRUE when the device is gone afterwards (a machine with no record has no devices),
+   FALSE when the record cannot be written. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
