@@ -48,7 +48,6 @@ namespace Tests
         public Machine WithDriver()
         {
             Run(Path.Combine(Bin, "Setup.exe"), "Install");
-            Shell("cancel", "-a");
             ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Repo, "stubs", "install-driver")) { UseShellExecute = false };
             info.EnvironmentVariables["STANDIN_MACHINE"] = Root;
             Process.Start(info).WaitForExit();

@@ -127,7 +127,7 @@ int EnumPrinterDrivers(const char *pName, const char *pEnvironment, unsigned int
 
     unsigned int needed = n * sizeof(DRIVER_INFO_2);
     for (int i = 0; i < n; i++)
-        needed += strlen(drivers[i]->d_name) - 3 + strlen(store) + strlen(drivers[i]->d_name) + 2;
+        needed += strlen(drivers[i]->d_name) - 3;
     *pcbNeeded = needed;
     *pcReturned = 0;
 
@@ -142,8 +142,6 @@ int EnumPrinterDrivers(const char *pName, const char *pEnvironment, unsigned int
             info[i].cVersion = 3;
             info[i].pName = next;
             next += sprintf(next, "%.*s", (int)strlen(drivers[i]->d_name) - 4, drivers[i]->d_name) + 1;
-            info[i].pDriverPath = next;
-            next += sprintf(next, "%s/%s", store, drivers[i]->d_name) + 1;
         }
         *pcReturned = n;
     }
