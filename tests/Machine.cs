@@ -39,9 +39,12 @@ namespace Tests
             return Process.Start(info);
         }
 
-        public void Run(string program, string arguments = "")
+        /// <summary>Runs the program to its end and gives its exit code.</summary>
+        public int Run(string program, string arguments = "")
         {
-            Assert.True(Start(program, arguments).WaitForExit(60000), program + " did not exit");
+            Process process = Start(program, arguments);
+            Assert.True(process.WaitForExit(60000), program + " did not exit");
+            return process.ExitCode;
         }
 
         /// <summary>Setup.exe Install from bin/, then the example driver's stand-in installer.</summary>

@@ -14,7 +14,7 @@ namespace Tests
         {
             using (Machine machine = new Machine())
             {
-                machine.Run(Setup, "Install");
+                Assert.Equal(0, machine.Run(Setup, "Install"));
 
                 foreach (string file in new[] { "Setup.exe", "Setup.xml", "WindowsDriverUninstaller.exe", "en/UIData.xml" })
                 {

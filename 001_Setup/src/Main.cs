@@ -129,7 +129,7 @@ namespace Setup
             flg = AddRegistry();
 
             //アプリケーション終了
-            Application.Exit();
+            BeginInvoke(new MethodInvoker(Application.Exit));
         }
 
         #region 機能メソッド
