@@ -54,7 +54,7 @@ namespace WindowsDriverUninstaller
 			[In] IntPtr hPrinter
 		);
 
-		[DllImport("winspool.drv", EntryPoint = "GetPrinter", SetLastError = true)]
+		[DllImport("winspool.drv", EntryPoint = "GetPrinter", SetLastError = true, CharSet = CharSet.Unicode)]
 		private static extern bool GetPrinter(
 			IntPtr hPrinter,
 			int dwLevel,

@@ -1,10 +1,10 @@
 /* Stand-in for winspool.drv on CUPS, the print system of this machine: OpenPrinter,
-   GetPrinter (level 2), ClosePrinter and EnumPrinterDrivers (level 2), the calls the
-   uninstaller makes. A printer's driver name is its CUPS make and model, and its job count
+   GetPrinterA and GetPrinterW (level 2), ClosePrinter and EnumPrinterDrivers (level 2), the
+   calls the uninstaller makes. A printer's driver name is its CUPS make and model, and its job count
    the jobs not yet done. The installed drivers are the driver store of the stand-in machine,
    %SYSTEMROOT%/System32/spool/drivers, one "<driver name>.ppd" file a driver, from which CUPS
    printers are made. Strings are UTF-8 where the callers marshal them as ANSI (Mono's
-   CharSet.Auto off Windows) and UTF-16 in PRINTER_INFO_2, which the caller marks Unicode. */
+   CharSet.Auto off Windows, and GetPrinterA) and UTF-16 where GetPrinterW writes them. */
 #include <cups/cups.h>
 #include <dirent.h>
 #include <errno.h>
@@ -20,9 +20,9 @@
 
 typedef struct
 {
-    uint16_t *pServerName, *pPrinterName, *pShareName, *pPortName, *pDriverName, *pComment, *pLocation;
+    void *pServerName, *pPrinterName, *pShareName, *pPortName, *pDriverName, *pComment, *pLocation;
     void *pDevMode;
-    uint16_t *pSepFile, *pPrintProcessor, *pDatatype, *pParameters;
+    void *pSepFile, *pPrintProcessor, *pDatatype, *pParameters;
     void *pSecurityDescriptor;
     uint32_t Attributes, Priority, DefaultPriority, StartTime, UntilTime, Status, cJobs, AveragePPM;
 } PRINTER_INFO_2;
@@ -52,9 +52,15 @@ int ClosePrinter(void *hPrinter)
     return 1;
 }
 
-/* Writes s as UTF-16 at *next and returns where it starts. */
-static uint16_t *put_utf16(const char *s, char **next)
+/* Writes s at *next, as UTF-16 when wide and as it is otherwise, and returns where it starts. */
+static void *put_string(const char *s, char **next, int wide)
 {
+    if (!wide)
+    {
+        char *start = strcpy(*next, s);
+        *next += strlen(s) + 1;
+        return start;
+    }
     iconv_t cd = iconv_open("UTF-16LE", "UTF-8");
     char *in = (char *)s, *start = *next;
     size_t inleft = strlen(s), outleft = inleft * 2 + 2;
@@ -62,10 +68,10 @@ static uint16_t *put_utf16(const char *s, char **next)
     iconv_close(cd);
     memset(*next, 0, 2);
     *next += 2;
-    return (uint16_t *)start;
+    return start;
 }
 
-int GetPrinter(void *hPrinter, int Level, void *pPrinter, int cbBuf, int *pcbNeeded)
+static int get_printer(void *hPrinter, int Level, void *pPrinter, int cbBuf, int *pcbNeeded, int wide)
 {
     const char *name = hPrinter;
     if (Level != 2)
@@ -92,15 +98,25 @@ int GetPrinter(void *hPrinter, int Level, void *pPrinter, int cbBuf, int *pcbNee
     {
         PRINTER_INFO_2 *info = pPrinter;
         char *next = (char *)(info + 1);
-        memset(info, 0, sizeof *info);
-        info->pPrinterName = put_utf16(name, &next);
-        info->pDriverName = put_utf16(model, &next);
+        memset(info, 0, *pcbNeeded);
+        info->pPrinterName = put_string(name, &next, wide);
+        info->pDriverName = put_string(model, &next, wide);
         info->cJobs = njobs < 0 ? 0 : njobs;
     }
     else
         errno = ERROR_INSUFFICIENT_BUFFER;
     cupsFreeDests(1, dest);
     return fits;
+}
+
+int GetPrinterA(void *hPrinter, int Level, void *pPrinter, int cbBuf, int *pcbNeeded)
+{
+    return get_printer(hPrinter, Level, pPrinter, cbBuf, pcbNeeded, 0);
+}
+
+int GetPrinterW(void *hPrinter, int Level, void *pPrinter, int cbBuf, int *pcbNeeded)
+{
+    return get_printer(hPrinter, Level, pPrinter, cbBuf, pcbNeeded, 1);
 }
 
 static int is_driver(const struct dirent *entry)
