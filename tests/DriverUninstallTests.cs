@@ -63,6 +63,23 @@ namespace Tests
         }
 
         [Fact]
+        public void A_printer_list_that_fails_shows_an_error_and_not_the_success_message()
+        {
+            using (Machine machine = new Machine().WithDriver())
+            {
+                // Saved options for a printer (an instance of it, in the user's lpoptions) make
+                // Mono's printer list throw in the uninstall's worker.
+                Directory.CreateDirectory(machine[".cups"]);
+                File.WriteAllText(machine[".cups/lpoptions"], "Dest Example_Printer_1/draft cpi=12\n");
+
+                Uninstall(machine);
+
+                Assert.Contains("The printers could not be deleted.", machine.Output());
+                Assert.DoesNotContain("has been uninstalled", machine.Output());
+            }
+        }
+
+        [Fact]
         public void Without_an_INF_that_names_the_driver_the_uninstall_stops_after_the_driver()
         {
             using (Machine machine = new Machine().WithDriver())

@@ -11,8 +11,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// A stand-in Windows machine in a folder of its own, with the programs started on it through
-    /// stubs/run as the README starts them, and their windows answered through xdotool.
+    /// A stand-in Windows machine in a folder of its own, also the user's home, with the programs
+    /// started on it through stubs/run as the README starts them, and their windows answered
+    /// through xdotool.
     /// </summary>
     public sealed class Machine : IDisposable
     {
@@ -20,6 +21,9 @@ namespace Tests
         public static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
         public static readonly string Bin = Path.Combine(Repo, "bin");
         public readonly string Root = Path.Combine(Path.GetTempPath(), "machine-" + Guid.NewGuid().ToString("N"));
+
+        private readonly System.Collections.Generic.List<Process> started = new System.Collections.Generic.List<Process>();
+        private readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
 
         public Machine()
         {
@@ -36,7 +40,24 @@ namespace Tests
                 : new ProcessStartInfo("setpriv", "--reuid=" + user + " --regid=" + user + " --clear-groups " + run + " " + program + " " + arguments);
             info.UseShellExecute = false;
             info.EnvironmentVariables["STANDIN_MACHINE"] = Root;
-            return Process.Start(info);
+            info.EnvironmentVariables["HOME"] = Root;
+            info.EnvironmentVariables["MONO_ENV_OPTIONS"] = "--trace=M:System.Windows.Forms.MessageBox:Show";
+            info.RedirectStandardOutput = true;
+            Process process = Process.Start(info);
+            process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            started.Add(process);
+            return process;
+        }
+
+        /// <summary>
+        /// What the programs started here printed, once they have all ended: Mono traces each
+        /// MessageBox.Show into it with its text.
+        /// </summary>
+        public string Output()
+        {
+            foreach (Process process in started) process.WaitForExit();
+            lock (output) return output.ToString();
         }
 
         /// <summary>Runs the program to its end and gives its exit code.</summary>

@@ -54,7 +54,7 @@ namespace Setup
             // and registry paths all use this base.
             if (Is64bitOS())
             {
-                ProgramFilePath += " (x86)";
+                ProgramFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
             }
             //プログラム＞スタートメニュープログラムのパスを取得
             StartMenuProgramsPath = getSpecialPath(CSIDL_COMMON_PROGRAMS);
@@ -240,6 +240,7 @@ namespace Setup
 
             //解放            
             Marshal.ReleaseComObject(shortcut);
+            Marshal.ReleaseComObject(wsh);
 
             // Either returns true or throws, and a COM or Save failure propagates out of
             // Form1_Load.

@@ -120,33 +120,39 @@ namespace Setup
             if (!File.Exists(path)) { return null; }
 
             XmlTextReader reader = new XmlTextReader(path);
-            while (reader.Read())
+            try
             {
-                // Matching is by element name only, so numbered elements are collected wherever
-                // they sit. A repeated TagName element discards everything gathered so far, so
-                // only the last group counts.
-                if (reader.NodeType == XmlNodeType.Element)
+                while (reader.Read())
                 {
-                    // 要素のローカル名を取得
-                    if (reader.LocalName.Equals(TagName))
+                    // Matching is by element name only, so numbered elements are collected wherever
+                    // they sit. A repeated TagName element discards everything gathered so far, so
+                    // only the last group counts.
+                    if (reader.NodeType == XmlNodeType.Element)
                     {
-                        //先頭にきた時点で配列初期化
-                        st = new ArrayList();
-                        num = 0;
-                    }
-                    else if (reader.LocalName.Equals(TagName + num) )
-                    {
-                        // 現在位置の文字列を取り出してリストに追加
-                        string element_string = reader.ReadString();
-                        st.Add(element_string);
-                        // Numbering must run from 0 without gaps. After a gap num does not
-                        // advance, so every later entry is skipped. For example, Shortcut0,
-                        // Shortcut1, Shortcut3 yields two entries.
-                        num++;
+                        // 要素のローカル名を取得
+                        if (reader.LocalName.Equals(TagName))
+                        {
+                            //先頭にきた時点で配列初期化
+                            st = new ArrayList();
+                            num = 0;
+                        }
+                        else if (reader.LocalName.Equals(TagName + num) )
+                        {
+                            // 現在位置の文字列を取り出してリストに追加
+                            string element_string = reader.ReadString();
+                            st.Add(element_string);
+                            // Numbering must run from 0 without gaps. After a gap num does not
+                            // advance, so every later entry is skipped. For example, Shortcut0,
+                            // Shortcut1, Shortcut3 yields two entries.
+                            num++;
+                        }
                     }
                 }
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
             return (string[])st.ToArray(typeof(string));
         }
 

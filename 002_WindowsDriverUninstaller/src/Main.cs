@@ -531,6 +531,9 @@ namespace WindowsDriverUninstaller
 			TopMost = true;
 			TopMost = false;
 
+			// A worker that threw stopped part way, so it is not reported as a success.
+			if (e.Error != null) error = ErrorResult.ERROR_REMOVE_DRIVER;
+
 			// Unknown codes show no message, and the form still closes.
 			switch (error)
 			{
@@ -742,6 +745,7 @@ namespace WindowsDriverUninstaller
 			}
 			else
 			{
+				Marshal.FreeHGlobal(data);
 				return null;
 			}
 		}
@@ -1068,7 +1072,7 @@ namespace WindowsDriverUninstaller
 		{
 			string[] header = { ";;;" };
 			// Each entry has the form "<root>;;;<relative path>" and must contain ";;;". "Program"
-			// selects Program Files, with " (x86)" appended on a 64-bit OS. Any other root uses
+			// selects Program Files, or Program Files (x86) on a 64-bit OS. Any other root uses
 			// the common Start Menu programs folder. For example, "Program;;;A\\b.dll" becomes
 			// Program Files (x86)\A\b.dll on 64-bit.
 			string[] FileParts = InstallFile.Split(header, StringSplitOptions.None);
@@ -1082,7 +1086,7 @@ namespace WindowsDriverUninstaller
 				RootPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 				if( Is64bitOS() )
 				{
-					RootPath += " (x86)";	
+					RootPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 				}
 			}
 			else
@@ -1113,7 +1117,7 @@ namespace WindowsDriverUninstaller
 				RootPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 				if( Is64bitOS() )
 				{
-					RootPath += " (x86)";	
+					RootPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 				}
 			}
 			else

@@ -21,7 +21,7 @@ namespace WindowsDriverUninstaller
     {
         /// <summary>
         /// Kept in a static field so the named mutex lives as long as the process and keeps
-        /// blocking a second instance.
+        /// blocking a second instance. The first run lets go of it when it starts its temp copy.
         /// </summary>
         private static Mutex mutex;
 
@@ -345,7 +345,7 @@ namespace WindowsDriverUninstaller
                         string tmpEnv = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE", EnvironmentVariableTarget.Machine);
                         if ((tmpEnv != null) && (tmpEnv != "x86"))
                         {
-                            drvName = drvName + " (x86)";
+                            drvName = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                         }
                     }
 
@@ -354,7 +354,7 @@ namespace WindowsDriverUninstaller
 
                     System.IO.Directory.CreateDirectory(designatedPath);
                     // Existing files are overwritten. A copy failure is swallowed, and the start
-                    // below is still attempted.
+                    // below is still attempted; a start that fails shows ErrorSt1.
                     try { Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(tmpPath2, designatedPath ,true); }
                     catch {}
 
@@ -370,9 +370,22 @@ namespace WindowsDriverUninstaller
                         // while the uninstaller runs.
                         p.StartInfo.Arguments = "/Uninstall";
                         p.StartInfo.WorkingDirectory = tmpPath;
+                        // The copy has the same file name and so the same mutex, which this run
+                        // lets go of before the copy asks for it.
+                        mutex.ReleaseMutex();
                         p.Start();
                     }
-                    catch {}
+                    catch
+                    {
+                        if (LangStr.StartsWith("ar"))
+                        {
+                            MessageBox.Show(strError[1], strTitle[0], MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
+                        }
+                        else
+                        {
+                            MessageBox.Show(strError[1], strTitle[0], MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+                        }
+                    }
 
                 }
 

@@ -17,7 +17,7 @@ namespace IWshRuntimeLibrary
         void Save();
     }
 
-    public class WshShellClass
+    public class WshShellClass : WshComObject
     {
         public object CreateShortcut(string PathLink)
         {
@@ -27,7 +27,8 @@ namespace IWshRuntimeLibrary
 
     /// <summary>
     /// Creating an object of a class derived from this one makes the runtime call ole32's
-    /// CoCreateInstance, so the shortcut counts as a COM object for Marshal.ReleaseComObject.
+    /// CoCreateInstance, so the shell and the shortcut count as COM objects for
+    /// Marshal.ReleaseComObject.
     /// </summary>
     [ComImport, Guid("5B8A3C1E-6F2D-4E7A-9C41-2D7E0B6A9F13")]
     public class WshComObject
