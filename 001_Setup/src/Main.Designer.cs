@@ -32,7 +32,7 @@ namespace Setup
             this.Main_BGW = new System.ComponentModel.BackgroundWorker();
             this.SuspendLayout();
             // 
-            // Form1
+            // Main
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
@@ -43,7 +43,7 @@ namespace Setup
             this.ShowIcon = false;
             this.ShowInTaskbar = false;
             this.Text = "Form1";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.Main_Load);
             this.ResumeLayout(false);            
         }
 

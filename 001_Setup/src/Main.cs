@@ -46,7 +46,7 @@ namespace Setup
         /// minimized window without a taskbar button is never seen. Folders are created first
         /// because File.Copy does not create missing directories.
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void Main_Load(object sender, EventArgs e)
         {
             //プログラムファイルのパス取得
             ProgramFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
@@ -193,25 +193,25 @@ namespace Setup
             // string, and the other parts are rejoined with ";". For example,
             // "<base>\Foo\app.exe;;;/s" gives target "<base>\Foo\app.exe" and arguments "/s".
             string[] sep = { ";;;" };
-            string[] LinkSt1 = LinkPath.Split(sep, StringSplitOptions.None);
+            string[] LinkParts = LinkPath.Split(sep, StringSplitOptions.None);
 
-            string targetPath = LinkSt1[0];
-            string LinkSt2 = null;
+            string targetPath = LinkParts[0];
+            string LinkArguments = null;
 
             string Shortcutpath = ShortcutFile + ".lnk";
 
-            if (LinkSt1.Length > 1)
+            if (LinkParts.Length > 1)
             {
                 int w = 0;
-                if(LinkSt1[LinkSt1.Length - 1].IndexOf(".exe")  < 0)
+                if(LinkParts[LinkParts.Length - 1].IndexOf(".exe")  < 0)
                 {
-                    LinkSt2 = LinkSt1[LinkSt1.Length - 1];
+                    LinkArguments = LinkParts[LinkParts.Length - 1];
                     w = 1;
                 }
 
-                for (int i = 1; i < LinkSt1.Length - w; i++)
+                for (int i = 1; i < LinkParts.Length - w; i++)
                 {
-                    targetPath = targetPath + ";" + LinkSt1[i];
+                    targetPath = targetPath + ";" + LinkParts[i];
                 }
             }
 
@@ -221,9 +221,9 @@ namespace Setup
 
             // リンク先のPathと引数
             shortcut.TargetPath = targetPath;
-            if (LinkSt2 != null)
+            if (LinkArguments != null)
             {
-               shortcut.Arguments = LinkSt2;
+               shortcut.Arguments = LinkArguments;
             }
 
             // 作業ディレクトリ
@@ -243,7 +243,7 @@ namespace Setup
             Marshal.ReleaseComObject(wsh);
 
             // Either returns true or throws, and a COM or Save failure propagates out of
-            // Form1_Load.
+            // Main_Load.
             return true;
         }
 
