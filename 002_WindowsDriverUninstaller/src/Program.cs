@@ -41,7 +41,7 @@ namespace WindowsDriverUninstaller
             string StartupPath = Application.StartupPath;
             DipUILoaded = false;
 
-            Object obj = Thread.CurrentThread.CurrentUICulture;
+            Object uiCulture = Thread.CurrentThread.CurrentUICulture;
 
 
             // Each language folder that holds a UIData.xml is probed in a fixed order.
@@ -56,7 +56,7 @@ namespace WindowsDriverUninstaller
                     InstDefaultDir = "th";
                     // The culture name is tested by prefix, so "fr-CA" matches "fr". Chinese needs
                     // the full "zh-TW" or "zh-CN".
-                    if (Convert.ToString(obj).StartsWith("th"))
+                    if (Convert.ToString(uiCulture).StartsWith("th"))
                     {
                         LangStr = "th";
                         DipUILoaded = true;
@@ -66,7 +66,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "ko";
-                    if (Convert.ToString(obj).StartsWith("ko"))
+                    if (Convert.ToString(uiCulture).StartsWith("ko"))
                     {
                         LangStr = "ko";
                         DipUILoaded = true;
@@ -76,7 +76,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "zh-TW";
-                    if (Convert.ToString(obj).StartsWith("zh-TW"))
+                    if (Convert.ToString(uiCulture).StartsWith("zh-TW"))
                     {
                         LangStr = "zh-TW";
                         DipUILoaded = true;
@@ -86,7 +86,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "zh-CN";
-                    if (Convert.ToString(obj).StartsWith("zh-CN"))
+                    if (Convert.ToString(uiCulture).StartsWith("zh-CN"))
                     {
                         LangStr = "zh-CN";
                         DipUILoaded = true;
@@ -96,7 +96,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "ja";
-                    if (Convert.ToString(obj).StartsWith("ja"))
+                    if (Convert.ToString(uiCulture).StartsWith("ja"))
                     {
                         LangStr = "ja";
                         DipUILoaded = true;
@@ -106,7 +106,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "ar";
-                    if (Convert.ToString(obj).StartsWith("ar"))
+                    if (Convert.ToString(uiCulture).StartsWith("ar"))
                     {
                         LangStr = "ar";
                         DipUILoaded = true;
@@ -116,7 +116,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "pt";
-                    if (Convert.ToString(obj).StartsWith("pt"))
+                    if (Convert.ToString(uiCulture).StartsWith("pt"))
                     {
                         LangStr = "pt";
                         DipUILoaded = true;
@@ -126,7 +126,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "es";
-                    if (Convert.ToString(obj).StartsWith("es"))
+                    if (Convert.ToString(uiCulture).StartsWith("es"))
                     {
                         LangStr = "es";
                         DipUILoaded = true;
@@ -136,7 +136,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "de";
-                    if (Convert.ToString(obj).StartsWith("de"))
+                    if (Convert.ToString(uiCulture).StartsWith("de"))
                     {
                         LangStr = "de";
                         DipUILoaded = true;
@@ -146,7 +146,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "it";
-                    if (Convert.ToString(obj).StartsWith("it"))
+                    if (Convert.ToString(uiCulture).StartsWith("it"))
                     {
                         LangStr = "it";
                         DipUILoaded = true;
@@ -156,7 +156,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "fr";
-                    if (Convert.ToString(obj).StartsWith("fr"))
+                    if (Convert.ToString(uiCulture).StartsWith("fr"))
                     {
                         LangStr = "fr";
                         DipUILoaded = true;
@@ -166,7 +166,7 @@ namespace WindowsDriverUninstaller
                 {
                     LangCount = LangCount + 1;
                     InstDefaultDir = "en";
-                    if (Convert.ToString(obj).StartsWith("en"))
+                    if (Convert.ToString(uiCulture).StartsWith("en"))
                     {
                         LangStr = "en";
                         DipUILoaded = true;
@@ -230,7 +230,6 @@ namespace WindowsDriverUninstaller
             var strCopyFolder = SettingOpObj.CopyFolder;
             
             OperatingSystem OSInfo = Environment.OSVersion;
-            string OSVersion = OSInfo.Version.ToString();
 
 
             Application.EnableVisualStyles();
@@ -300,7 +299,7 @@ namespace WindowsDriverUninstaller
                 
                 DialogResult r1;
 
-                string drvName, tmpPath, designatedPath, tmpPath2;
+                string programFilesPath, tmpPath, designatedPath, installedPath;
                 
                 // A language argument means this is the run that does the uninstall.
                 if (args.Length != 0)
@@ -328,7 +327,7 @@ namespace WindowsDriverUninstaller
 
                     tmpPath = Path.GetTempPath();
 
-                    drvName = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                    programFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
 
                     // CopyFolder1 is the target folder name under the temp path.
@@ -345,27 +344,27 @@ namespace WindowsDriverUninstaller
                         string tmpEnv = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE", EnvironmentVariableTarget.Machine);
                         if ((tmpEnv != null) && (tmpEnv != "x86"))
                         {
-                            drvName = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+                            programFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                         }
                     }
 
                     // CopyFolder0 is the installed driver folder relative to Program Files.
-                    tmpPath2 = Path.Combine(drvName, strCopyFolder[0]);
+                    installedPath = Path.Combine(programFilesPath, strCopyFolder[0]);
 
                     System.IO.Directory.CreateDirectory(designatedPath);
                     // Existing files are overwritten. A copy failure is swallowed, and the start
                     // below is still attempted; a start that fails shows ErrorSt1.
-                    try { Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(tmpPath2, designatedPath ,true); }
+                    try { Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(installedPath, designatedPath ,true); }
                     catch {}
 
                     
                     // CopyFolder2 is the uninstaller's path relative to the temp folder.
-                    String programFilesPath = Path.Combine(tmpPath, strCopyFolder[2]);
+                    String tmpProgramPath = Path.Combine(tmpPath, strCopyFolder[2]);
 
                     try
                     {
                         Process p = new Process();
-                        p.StartInfo.FileName = programFilesPath;
+                        p.StartInfo.FileName = tmpProgramPath;
                         // Running from the temp copy keeps the installed files free to be removed
                         // while the uninstaller runs.
                         p.StartInfo.Arguments = "/Uninstall";
@@ -418,52 +417,50 @@ namespace WindowsDriverUninstaller
 
         public Setting()
         {
-            Object obj = Thread.CurrentThread.CurrentUICulture;
-
-            string tmpStr = Convert.ToString(obj);
+            string cultureName = Convert.ToString(Thread.CurrentThread.CurrentUICulture);
 
             // Cultures not listed here fall back to index 0, which is "en".
-            if (tmpStr.StartsWith("fr"))
+            if (cultureName.StartsWith("fr"))
             {
                 _language = 1;
             }
-            else if (tmpStr.StartsWith("it"))
+            else if (cultureName.StartsWith("it"))
             {
                 _language = 2;
             }
-            else if (tmpStr.StartsWith("de"))
+            else if (cultureName.StartsWith("de"))
             {
                 _language = 3;
             }
-            else if (tmpStr.StartsWith("es"))
+            else if (cultureName.StartsWith("es"))
             {
                 _language = 4;
             }
-            else if (tmpStr.StartsWith("pt"))
+            else if (cultureName.StartsWith("pt"))
             {
                 _language = 5;
             }
-            else if (tmpStr.StartsWith("ar"))
+            else if (cultureName.StartsWith("ar"))
             {
                 _language = 6;
             }
-            else if (tmpStr.StartsWith("ja"))
+            else if (cultureName.StartsWith("ja"))
             {
                 _language = 7;
             }
-            else if (tmpStr.StartsWith("zh-CN"))
+            else if (cultureName.StartsWith("zh-CN"))
             {
                 _language = 8;
             }
-            else if (tmpStr.StartsWith("ko"))
+            else if (cultureName.StartsWith("ko"))
             {
                 _language = 9;
             }
-            else if (tmpStr.StartsWith("th"))
+            else if (cultureName.StartsWith("th"))
             {
                 _language = 10;
             }
-            else if (tmpStr.StartsWith("zh-TW"))
+            else if (cultureName.StartsWith("zh-TW"))
             {
                 _language = 11;
             }
