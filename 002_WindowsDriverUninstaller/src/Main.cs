@@ -304,10 +304,7 @@ namespace WindowsDriverUninstaller
 		/// </summary>
 		private void Main_Load(object sender, System.EventArgs e)
 		{
-			string[] arguments = Environment.GetCommandLineArgs();
-			Thread current = System.Threading.Thread.CurrentThread;
-			object proc = current.CurrentUICulture;
-			Culture = Convert.ToString(proc);
+			Culture = Convert.ToString(Thread.CurrentThread.CurrentUICulture);
 
 			DipTitleUI = appSettings.Title;
 			TopUI = appSettings.Top;
@@ -332,17 +329,17 @@ namespace WindowsDriverUninstaller
 		private void Main_BGW_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
 		{
 			string[] printer;
-			string[] driver;
+			string[] driverPrinters;
 			bool RemoveCmp = true;
-			string MessageCont;
+			string KeyName;
 
 			int count = 0;
 			int BaseProg = 10;
 
 			printer = getPrinterName();
-			driver = getDriverList(printer);
+			driverPrinters = getDriverPrinterList(printer);
 
-			if (driver == null)
+			if (driverPrinters == null)
 			{
 				ProgMax = BaseProg;
 			}
@@ -367,11 +364,11 @@ namespace WindowsDriverUninstaller
 				// Progress total is one unit per printer plus 10. After the printer loop the steps
 				// below add 9 more units, and ViewFinish then reports ProgMax. With 2 printers,
 				// ProgMax is 12, count reaches 11, and ViewFinish sets 12.
-				ProgMax = driver.Length + BaseProg;
+				ProgMax = driverPrinters.Length + BaseProg;
 
-				for (int i = 0; i < driver.Length; i++)
+				for (int i = 0; i < driverPrinters.Length; i++)
 				{
-					if (!RemovePrinterDriver(driver[i]))
+					if (!RemovePrinter(driverPrinters[i]))
 					{
 						RemoveCmp = false;
 					}
@@ -437,8 +434,8 @@ namespace WindowsDriverUninstaller
 			Main_BGW.ReportProgress(-1);
 			// Monitor key under HKLM. If it cannot be deleted, the port monitor files listed in
 			// InformationFileUI[0] and [1] are left in place.
-			MessageCont = "System\\CurrentControlSet\\Control\\Print\\Monitors\\" + InformationFileUI[2];
-			if (!RemoveRegistory(MessageCont))
+			KeyName = "System\\CurrentControlSet\\Control\\Print\\Monitors\\" + InformationFileUI[2];
+			if (!RemoveRegistory(KeyName))
 			{
 				error = ErrorResult.ERROR_REMOVE_DRIVER_FILES;
 				// Adds 3 here because the success branch adds 1 plus 1 for each of its 2 files.
@@ -468,8 +465,8 @@ namespace WindowsDriverUninstaller
 
 			ContentsSt = TopUI[7];
 			Main_BGW.ReportProgress(-1);
-			MessageCont = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + InformationFileUI[5];
-			if (!RemoveRegistory(MessageCont))
+			KeyName = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + InformationFileUI[5];
+			if (!RemoveRegistory(KeyName))
 			{
 				error = ErrorResult.ERROR_REMOVE_REGISTORY;
 				ViewFinish();
@@ -580,7 +577,7 @@ namespace WindowsDriverUninstaller
 		/// when there are none. Printers with pending jobs are still listed, but they clear NotJob.
 		/// Errors from GetPrinterInfo are not caught here.
 		/// </summary>
-		private string[] getDriverList(string[] List)
+		private string[] getDriverPrinterList(string[] List)
 		{
 			ArrayList ret = new ArrayList();
 			string[] PrinterList = null;
@@ -612,7 +609,7 @@ namespace WindowsDriverUninstaller
 		}
 
 
-		private bool RemovePrinterDriver(string RemPrinter)
+		private bool RemovePrinter(string RemPrinter)
 		{			
 			// The name is wrapped in double quotes on the command line, so a name that contains
 			// one is refused rather than passed on.
@@ -641,7 +638,7 @@ namespace WindowsDriverUninstaller
 				if (befPrnList.Length == aftPrnList.Length) return false;
 
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return false;
 			}
@@ -679,7 +676,7 @@ namespace WindowsDriverUninstaller
 					if (findDriver(DriverName, driverList2)) return false;
 
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					return false;
 				}
@@ -775,7 +772,6 @@ namespace WindowsDriverUninstaller
 			}
 
 			OperatingSystem OSVer = Environment.OSVersion;
-			string ver = OSVer.Version.ToString();
 
 			// NT 5.1 and 5.2 use SetupUninstallOEMInf and the DRVSTORE cleanup. Later versions use
 			// pnputil.
@@ -879,17 +875,15 @@ namespace WindowsDriverUninstaller
 
 			return compresult;
 		}
-		private string[] FindInOemFiles(string file, string value)
+		private string[] FindInOemFiles(string TargetPath, string TargetValue)
 		{
-			string TargetPath = file;
-			string TargetValue = value;
-			bool Unicode = false;
+			bool ignoreCase = false;
 			SearchOption searchOption = SearchOption.SearchAllSubDirectories;
 			// The third argument of FindInFiles is ignoreCase, so false makes the driver-name
 			// match case-sensitive. Every oem*.inf under the Inf folder and its subfolders is
 			// searched.
 			System.Collections.ObjectModel.ReadOnlyCollection<string> results = 
-				Microsoft.VisualBasic.FileIO.FileSystem.FindInFiles(TargetPath,TargetValue, Unicode, searchOption, "oem*.inf");
+				Microsoft.VisualBasic.FileIO.FileSystem.FindInFiles(TargetPath,TargetValue, ignoreCase, searchOption, "oem*.inf");
 			System.Collections.ArrayList list = new System.Collections.ArrayList();
 
 			foreach (string s in results)
@@ -1032,7 +1026,6 @@ namespace WindowsDriverUninstaller
 		{
 			string systemDir = Environment.GetFolderPath(Environment.SpecialFolder.System);
 			string LMFile = Path.Combine(systemDir, LMFileName);
-			int rc;
 
 			FileInfo fInfo = new FileInfo(LMFile);
 
@@ -1040,7 +1033,7 @@ namespace WindowsDriverUninstaller
 			sw.Start();
 			do
 			{
-				switch (rc = RemoveFile(fInfo))
+				switch (RemoveFile(fInfo))
 				{
 					case ErrorResult.ERROR_REMOVE_DRIVER:
 					case ErrorResult.SUCCESS:
@@ -1055,10 +1048,10 @@ namespace WindowsDriverUninstaller
 			return false;
 		}
 
-		private bool RemovePortMonitorFile(string LMFile)
+		private bool RemovePortMonitorFile(string PMFileName)
 		{
 			string systemDir = Environment.GetFolderPath(Environment.SpecialFolder.System);
-			string PMFile = Path.Combine(systemDir, LMFile);
+			string PMFile = Path.Combine(systemDir, PMFileName);
 
 			FileInfo fInfo = new FileInfo(PMFile);
 			if (RemoveFile(fInfo) == ErrorResult.ERROR_REMOVE_PACKAGE)
@@ -1070,15 +1063,15 @@ namespace WindowsDriverUninstaller
 
 		private bool RemoveInstallFile(string InstallFile)
 		{
-			string[] header = { ";;;" };
+			string[] separator = { ";;;" };
 			// Each entry has the form "<root>;;;<relative path>" and must contain ";;;". "Program"
 			// selects Program Files, or Program Files (x86) on a 64-bit OS. Any other root uses
 			// the common Start Menu programs folder. For example, "Program;;;A\\b.dll" becomes
 			// Program Files (x86)\A\b.dll on 64-bit.
-			string[] FileParts = InstallFile.Split(header, StringSplitOptions.None);
+			string[] FileParts = InstallFile.Split(separator, StringSplitOptions.None);
 
 			string RootPath;
-			string Path2;
+			string RelativePath;
 			string FullPath;
 
 			if( FileParts[0].CompareTo("Program") == 0 )
@@ -1093,8 +1086,8 @@ namespace WindowsDriverUninstaller
 			{
 				RootPath = getSpecialPath(CSIDL_COMMON_PROGRAMS);
 			}
-			Path2 = FileParts[1];
-			FullPath = Path.Combine(RootPath, Path2);
+			RelativePath = FileParts[1];
+			FullPath = Path.Combine(RootPath, RelativePath);
 			FileInfo FInfo = new FileInfo(FullPath);
 			if (RemoveFile(FInfo) == ErrorResult.ERROR_REMOVE_PACKAGE)
 			{
@@ -1105,11 +1098,11 @@ namespace WindowsDriverUninstaller
 
 		private bool RemoveInstallFolder(string InstallFolder)
 		{
-			string[] header = { ";;;" };
-			string[] FolderParts = InstallFolder.Split(header, StringSplitOptions.None);
+			string[] separator = { ";;;" };
+			string[] FolderParts = InstallFolder.Split(separator, StringSplitOptions.None);
 
 			string RootPath;
-			string Path2;
+			string RelativePath;
 			string FullPath;
 
 			if (FolderParts[0].CompareTo("Program") == 0)
@@ -1124,8 +1117,8 @@ namespace WindowsDriverUninstaller
 			{
 				RootPath = getSpecialPath(CSIDL_COMMON_PROGRAMS);
 			}
-			Path2 = FolderParts[1];
-			FullPath = Path.Combine(RootPath, Path2);
+			RelativePath = FolderParts[1];
+			FullPath = Path.Combine(RootPath, RelativePath);
 			DirectoryInfo DInfo = new DirectoryInfo(FullPath);
 			if (RemoveFolder(DInfo) == ErrorResult.ERROR_REMOVE_PACKAGE)
 			{
@@ -1348,7 +1341,7 @@ namespace WindowsDriverUninstaller
 		private string getSpecialPath(int folderCSIDL)
 		{
 			StringBuilder szGetPath = new StringBuilder(255);
-			SHGetSpecialFolderPath((IntPtr)0, szGetPath, folderCSIDL, false);
+			SHGetSpecialFolderPath(IntPtr.Zero, szGetPath, folderCSIDL, false);
 			return szGetPath.ToString();
 		}
 
