@@ -1252,11 +1252,11 @@ namespace WindowsDriverUninstaller
 			// such as "ar-SA" do not match.
 			if (CultureName == "ar")
 			{
-				DialogResult result = MessageBox.Show(Msg, TitleName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
+				MessageBox.Show(Msg, TitleName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
 			}
 			else
 			{
-				DialogResult result = MessageBox.Show(Msg, TitleName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+				MessageBox.Show(Msg, TitleName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 			}
 		}
 		public DialogResult WarningMessage_OKCancel(string Msg, string TitleName, string CultureName)
@@ -1289,11 +1289,11 @@ namespace WindowsDriverUninstaller
 		{
 			if (CultureName == "ar")
 			{
-				DialogResult result = MessageBox.Show(Msg, TitleName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
+				MessageBox.Show(Msg, TitleName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading);
 			}
 			else
 			{
-				DialogResult result = MessageBox.Show(Msg, TitleName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+				MessageBox.Show(Msg, TitleName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 			}
 		}
 
